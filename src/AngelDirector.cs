@@ -41,7 +41,7 @@ internal class AngelDirector : MonoBehaviour
         // the id counter.
         AngelNet.Broadcast(new AngelNet.Packet
         {
-            Type = AngelNet.M.ThreadAdd, A = nextThreadId++, V = bottom, F = topY
+            Type = AngelNet.MessageType.ThreadAdd, Index = nextThreadId++, Position = bottom, Scalar = topY
         });
     }
 
@@ -57,7 +57,7 @@ internal class AngelDirector : MonoBehaviour
                 (old ??= new List<int>()).Add(t.Id);
         if (old == null) return;
         foreach (var id in old)
-            AngelNet.Broadcast(new AngelNet.Packet { Type = AngelNet.M.ThreadRemove, A = id, B = 2 });
+            AngelNet.Broadcast(new AngelNet.Packet { Type = AngelNet.MessageType.ThreadRemove, Index = id, Detail = 2 });
     }
 
     internal static void OnThreadAdd(int id, Vector3 bottom, float topY)
@@ -141,7 +141,7 @@ internal class AngelDirector : MonoBehaviour
             if (pos.y > t.TopY || pos.y + 2f < t.Bottom.y) continue;
             t.TouchSent = Time.time;
             Plugin.Log.LogInfo($"[AngelColgante] Tocaste el hilo {t.Id}");
-            AngelNet.ToServer(new AngelNet.Packet { Type = AngelNet.M.Touch, A = t.Id });
+            AngelNet.ToServer(new AngelNet.Packet { Type = AngelNet.MessageType.Touch, Index = t.Id });
             return;
         }
     }
@@ -152,14 +152,14 @@ internal class AngelDirector : MonoBehaviour
         var bell = AngelNet.Player(player)?.transform.position ?? t.Bottom;
         // A touch removes the thread for everyone before marking. The bell sounds at the toucher,
         // or at the thread bottom if the player can't be resolved.
-        AngelNet.Broadcast(new AngelNet.Packet { Type = AngelNet.M.ThreadRemove, A = id, B = 1 });
-        ServerMark(player, bell, ring: true, why: L.T("tocar un hilo", "touched a thread"));
+        AngelNet.Broadcast(new AngelNet.Packet { Type = AngelNet.MessageType.ThreadRemove, Index = id, Detail = 1 });
+        ServerMark(player, bell, ring: true, why: Localizer.Translate("tocar un hilo", "touched a thread"));
     }
 
     // ================= CORTE =================
 
     /// <summary>Golpe del jugador local contra los hilos; los de las ataduras mandan a la
-    /// victima (B = su slot).</summary>
+    /// victima (Detail = su slot).</summary>
     internal static void LocalSwing(PlayerControllerB holder)
     {
         if (holder == null || holder != Local || holder.gameplayCamera == null) return;
@@ -175,7 +175,7 @@ internal class AngelDirector : MonoBehaviour
             // tested.
             if (SegSegDistance(a0, a1, b0, b1) >= 0.55f) continue;
             Plugin.Log.LogInfo($"[AngelColgante] Cortaste el hilo {t.Id}");
-            AngelNet.ToServer(new AngelNet.Packet { Type = AngelNet.M.Cut, A = t.Id, B = -1 });
+            AngelNet.ToServer(new AngelNet.Packet { Type = AngelNet.MessageType.Cut, Index = t.Id, Detail = -1 });
             return;
         }
         // Free threads are checked first. A swing cuts at most one thread or tie.
@@ -191,7 +191,7 @@ internal class AngelDirector : MonoBehaviour
                 // Marked untied locally before the server answers, so the tie stops drawing and
                 // can't be hit again. OnUntied later sets the same flag.
                 c.Untied[k] = true;
-                AngelNet.ToServer(new AngelNet.Packet { Type = AngelNet.M.Cut, A = k, B = c.Player });
+                AngelNet.ToServer(new AngelNet.Packet { Type = AngelNet.MessageType.Cut, Index = k, Detail = c.Player });
                 return;
             }
         }
@@ -204,7 +204,7 @@ internal class AngelDirector : MonoBehaviour
         if (victim < 0)
         {
             if (threads.ContainsKey(id))
-                AngelNet.Broadcast(new AngelNet.Packet { Type = AngelNet.M.ThreadRemove, A = id, B = 0 });
+                AngelNet.Broadcast(new AngelNet.Packet { Type = AngelNet.MessageType.ThreadRemove, Index = id, Detail = 0 });
         }
         else ServerOnUntie(victim, id);
     }
@@ -335,7 +335,7 @@ internal class AngelDirector : MonoBehaviour
         // El haz llega a todos antes de que el angel cruce el cielo
         AngelNet.Broadcast(new AngelNet.Packet
         {
-            Type = AngelNet.M.Beam, V = target, F = 16f
+            Type = AngelNet.MessageType.Beam, Position = target, Scalar = 16f
         });
 
         // The angel spawns PatrolHeight + RingDrop + 70 m above the landing point, after the 16 s
@@ -456,7 +456,7 @@ internal class AngelDirector : MonoBehaviour
                 // Any body part within 3.2 m and 20 degrees of the view counts; one request is
                 // sent per press.
                 if (to.magnitude >= 3.2f || Vector3.Angle(cam.forward, to) >= 20f) continue;
-                AngelNet.ToServer(new AngelNet.Packet { Type = AngelNet.M.UnhangReq, A = h.Player });
+                AngelNet.ToServer(new AngelNet.Packet { Type = AngelNet.MessageType.UnhangReq, Index = h.Player });
                 return;
             }
         }
@@ -522,14 +522,14 @@ internal class AngelDirector : MonoBehaviour
         Plugin.Log.LogInfo($"[AngelColgante] Jugador {player} ({p.playerUsername}) marcado por {why}");
         AngelNet.Broadcast(new AngelNet.Packet
         {
-            Type = AngelNet.M.Mark, A = player, F = Plugin.MarkSeconds.Value, V = bellPos, B = ring ? 1 : 0
+            Type = AngelNet.MessageType.Mark, Index = player, Scalar = Plugin.MarkSeconds.Value, Position = bellPos, Detail = ring ? 1 : 0
         });
     }
 
     internal static void ServerClearMark(int player)
     {
         if (!serverMarks.Remove(player)) return;
-        AngelNet.Broadcast(new AngelNet.Packet { Type = AngelNet.M.ClearMark, A = player });
+        AngelNet.Broadcast(new AngelNet.Packet { Type = AngelNet.MessageType.ClearMark, Index = player });
     }
 
     private static void ServerMarks(StartOfRound sor)
@@ -800,7 +800,7 @@ internal class AngelDirector : MonoBehaviour
         serverMarks.Remove(player);
         AngelNet.Broadcast(new AngelNet.Packet
         {
-            Type = AngelNet.M.Grab, A = player, Id = angelId, V = start, F = yaw
+            Type = AngelNet.MessageType.Grab, Index = player, Id = angelId, Position = start, Scalar = yaw
         });
     }
 
@@ -844,7 +844,7 @@ internal class AngelDirector : MonoBehaviour
         if (c.Elapsed < 0.3f + k * 0.5f) return; // aun no estaba atado
         AngelNet.Broadcast(new AngelNet.Packet
         {
-            Type = AngelNet.M.Untied, A = player, B = k
+            Type = AngelNet.MessageType.Untied, Index = player, Detail = k
         });
     }
 
@@ -872,7 +872,7 @@ internal class AngelDirector : MonoBehaviour
         serverMarkCooldown[player] = Time.time + 20f;
         AngelNet.Broadcast(new AngelNet.Packet
         {
-            Type = AngelNet.M.Release, A = player, B = safe ? 1 : 0
+            Type = AngelNet.MessageType.Release, Index = player, Detail = safe ? 1 : 0
         });
     }
 
@@ -1053,7 +1053,7 @@ internal class AngelDirector : MonoBehaviour
         p.takingFallDamage = false;
         inst.safeFallUntil = Time.time + 6f;
         Plugin.Log.LogInfo("[AngelColgante] Teletransportado mientras estaba atrapado: liberado a salvo");
-        AngelNet.ToServer(new AngelNet.Packet { Type = AngelNet.M.Escape });
+        AngelNet.ToServer(new AngelNet.Packet { Type = AngelNet.MessageType.Escape });
     }
 
     /// <summary>Mantener Interactuar mirando un hilo lo desata; el progreso de los demas baja poco a poco.</summary>
@@ -1115,7 +1115,7 @@ internal class AngelDirector : MonoBehaviour
             if (untieProg[target] >= total)
             {
                 c.Untied[target] = true; // el hilo se suelta ya en local
-                AngelNet.ToServer(new AngelNet.Packet { Type = AngelNet.M.Untie, A = target });
+                AngelNet.ToServer(new AngelNet.Packet { Type = AngelNet.MessageType.Untie, Index = target });
                 untieProg[target] = 0f;
                 untieTarget = -1;
                 SetFill(0f);

@@ -30,9 +30,12 @@ namespace AngelColgante
             Release = 8,     // server → todos: soltado por tiempo
             Beam = 9,        // server → todos: actor, origen, dirección, radio
             ClearMark = 10,
+            Unhang = 11,     // server → todos: jugador cuyo cuerpo se descuelga
             Touch = 20,      // cliente → server
             Cut = 21,
             Untie = 22,
+            UnhangReq = 23,  // cliente → server: cortar la soga de ese jugador
+            Escape = 24,     // cliente → server: se teletransporto estando atrapado
         }
 
         /// <summary>
@@ -206,6 +209,15 @@ namespace AngelColgante
                         break;
                     case MessageType.Untie:
                         AngelDirector.ServerOnUntie(PlayerIndexOf(sender), p.Index);
+                        break;
+                    case MessageType.UnhangReq:
+                        Broadcast(new Packet { Type = MessageType.Unhang, Index = p.Index });
+                        break;
+                    case MessageType.Unhang:
+                        AngelDirector.OnUnhang(p.Index);
+                        break;
+                    case MessageType.Escape:
+                        AngelDirector.ServerRelease(PlayerIndexOf(sender), safe: true);
                         break;
                 }
             }

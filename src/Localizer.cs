@@ -65,6 +65,7 @@ namespace AngelColgante
             { "Volumen", "Volume" },
             { "DistanciaCampana", "BellDistance" },
             { "RuidoCaza", "HuntNoiseRange" },
+            { "SilencioAlElevar", "SilenceWhileLifted" },
         };
 
         /// <summary>Bind con descripción EN siempre y sección/clave forzadas a inglés

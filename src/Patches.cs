@@ -73,5 +73,16 @@ namespace AngelColgante
                 }
             }
         }
+
+        /// <summary>Avisa al director de cada teletransporte (solo cuenta el jugador local).</summary>
+        [HarmonyPatch(typeof(PlayerControllerB), nameof(PlayerControllerB.TeleportPlayer))]
+        private static class TeleportPatch
+        {
+            [HarmonyPostfix]
+            private static void Postfix(PlayerControllerB __instance)
+            {
+                AngelDirector.OnLocalTeleported(__instance);
+            }
+        }
     }
 }

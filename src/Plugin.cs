@@ -28,10 +28,12 @@ namespace AngelColgante
         internal static ConfigEntry<bool> SafeFall, HangCorpse;
         internal static ConfigEntry<float> Size, CrossbarOpacity, HaloGlow;
         internal static ConfigEntry<float> Volume, BellDistance, HuntNoiseRange;
+        internal static ConfigEntry<bool> SilenceWhileLifted;
 
         internal static readonly List<AudioClip> BellClips = new List<AudioClip>();
         internal static readonly List<AudioClip> NeutralClips = new List<AudioClip>();
         internal static readonly List<AudioClip> AggressiveClips = new List<AudioClip>();
+        internal static readonly List<AudioClip> LiftClips = new List<AudioClip>();
 
         private readonly Harmony harmony = new Harmony(MyPluginInfo.PLUGIN_GUID);
 
@@ -164,12 +166,16 @@ namespace AngelColgante
                 "pasivo no hace ruido para ellas. 0 = nunca.",
                 "Range (meters) of the noise that attracts sound-based creatures while hunting. It " +
                 "makes no such noise while passive. 0 = never.");
+            SilenceWhileLifted = Localizer.Bind(c, "Sonido", "SilencioAlElevar", true,
+                "Mientras el angel te eleva, el resto del sonido del juego baja casi hasta el silencio.",
+                "While the angel lifts you, the rest of the game's sound fades almost to silence.");
 
             // Clips load before registration so counts in the log below reflect what the enemy can
             // play.
             LoadClips("campana", BellClips);
             LoadClips("neutral", NeutralClips);
             LoadClips("agresivo", AggressiveClips);
+            LoadClips("elevacion", LiftClips);
 
             // Assets and enemy registration come before patching, so patched hooks never run
             // without them.
