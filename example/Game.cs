@@ -48,8 +48,11 @@ namespace AngelColgante.Example
             return Mod;
         }
 
-        /// <summary>A new round: the scene is built and its first frame runs StartOfRound.Start.</summary>
-        public Game(TextWriter output = null)
+        /// <summary>
+        /// A new round: the scene is built and its first frame runs StartOfRound.Start. The game is
+        /// the host, or with a client id the client whose local player is that one.
+        /// </summary>
+        public Game(TextWriter output = null, ulong client = NetworkManager.ServerClientId)
         {
             this.output = output ?? Console.Out;
             LoadMod();
@@ -57,10 +60,10 @@ namespace AngelColgante.Example
             current = this;
             if (!listening)
             {
-                InProcessTransport.Sent += (from, to, name, bytes, delivery) => current?.Count(from, to, bytes, delivery);
+                InProcessTransport.Sent += (from, to, name, bytes, delivery) => current?.Count(from, to, name, bytes, delivery);
                 listening = true;
             }
-            Network = NetworkManager.StartHost();
+            Network = client == NetworkManager.ServerClientId ? NetworkManager.StartHost() : NetworkManager.StartClient(client);
             NetworkManager.Singleton = Network;
             InProcessTransport.Endpoints.Clear();
             InProcessTransport.Endpoints.Add(Network);
@@ -89,16 +92,17 @@ namespace AngelColgante.Example
             GameObject roundObject = new GameObject("StartOfRound");
             Round = roundObject.AddComponent<StartOfRound>();
             Round.elevatorTransform = new GameObject("Ship").transform;
-            SetPlayers(1);
+            SetPlayers((int)client + 1);
             Shovel = new GameObject("Shovel").AddComponent<Shovel>();
             Knife = new GameObject("Knife").AddComponent<KnifeItem>();
-            Shovel.playerHeldBy = Knife.playerHeldBy = Players[0];
+            Shovel.playerHeldBy = Knife.playerHeldBy = Local;
             Level = ScriptableObject.CreateInstance<SelectableLevel>();
             Level.PlanetName = "41 Experimentation";
             EngineLoop.Step(Step);
         }
 
-        public PlayerControllerB Local => Players[0];
+        /// <summary>This machine's own player: player 0 on the host.</summary>
+        public PlayerControllerB Local => Players[(int)Network.LocalClientId];
 
         /// <summary>Runs one command line; returns false for an unknown command.</summary>
         public bool Run(string line)
@@ -155,10 +159,10 @@ namespace AngelColgante.Example
                 p.isPlayerControlled = true;
                 p.transform.position = new Vector3(4f + 2f * i, 0f, 0f);
                 Players.Add(p);
-                if (i > 0) Network.ConnectClient((ulong)i);
+                if (Network.IsServer) Network.ConnectClient((ulong)i);
             }
             Round.allPlayerScripts = Players.ToArray();
-            GameNetworkManager.Instance.localPlayerController = Players[0];
+            GameNetworkManager.Instance.localPlayerController = Local;
         }
 
         private static float GroundAt(float x, float z)
@@ -218,7 +222,7 @@ namespace AngelColgante.Example
                     near = target = body.bodyParts.First(r => r.name == "spine.003").position;
                     break;
             }
-            if (w[1] != "tie" || w[2] != "0")
+            if (w[1] != "tie" || Players[int.Parse(w[2])] != Local)
             {
                 Vector3 away = Flat(Local.transform.position - near) > 0.01f ? (Local.transform.position - near) : Vector3.right;
                 away.y = 0f;
@@ -263,11 +267,11 @@ namespace AngelColgante.Example
 
         public static EnemyAI Angel() => UnityEngine.Object.FindObjectsOfType<EnemyAI>().FirstOrDefault();
 
-        private void Count(ulong from, ulong to, byte[] bytes, NetworkDelivery delivery)
+        private void Count(ulong from, ulong to, string message, byte[] bytes, NetworkDelivery delivery)
         {
             if (from != Network.LocalClientId || bytes.Length == 0) return;
             Type types = Type.GetType("AngelColgante.AngelNet+MessageType, AngelColgante");
-            string name = Enum.GetName(types, bytes[0]) ?? bytes[0].ToString(CultureInfo.InvariantCulture);
+            string name = message != "AngelColgante.Msg" ? message : Enum.GetName(types, bytes[0]) ?? bytes[0].ToString(CultureInfo.InvariantCulture);
             if (delivery != NetworkDelivery.Reliable) name += " (" + delivery + ")";
             if (!Sent.TryGetValue(to, out SortedDictionary<string, int> byType)) Sent[to] = byType = new SortedDictionary<string, int>();
             byType[name] = byType.TryGetValue(name, out int n) ? n + 1 : 1;

@@ -1,5 +1,10 @@
+using System;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using AngelColgante.Example;
+using Unity.Netcode;
+using UnityEngine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -30,17 +35,51 @@ namespace AngelColgante.Tests
         {
         }
 
-        /// <summary>A new round with the mod's options at their defaults, then the commands.</summary>
+        /// <summary>A new round with the mod's options at their defaults (TestMode on), then the commands.</summary>
         internal static Game Start(params string[] commands)
+        {
+            Game game = Start(NetworkManager.ServerClientId);
+            Plugin.TestMode.Value = true;
+            game.Play(commands);
+            return game;
+        }
+
+        /// <summary>A new round, on the host or on the client with that id, with the options at their defaults.</summary>
+        internal static Game Start(ulong client)
         {
             foreach (var pair in Plugin.Instance.Config)
             {
                 pair.Value.BoxedValue = pair.Value.DefaultValue;
             }
             UnityEngine.Random.InitState(7);
-            Game game = new Game(TextWriter.Null);
-            foreach (string command in commands) Assert.True(game.Run(command), command);
-            return game;
+            return new Game(TextWriter.Null, client);
         }
+
+        internal static void Play(this Game game, params string[] commands)
+        {
+            foreach (string command in commands) Assert.True(game.Run(command), command);
+        }
+
+        /// <summary>Runs frames until the condition holds, failing after the given seconds.</summary>
+        internal static void Until(Func<bool> condition, float seconds = 120f)
+        {
+            for (float t = 0f; !condition(); t += Game.Step)
+            {
+                Assert.True(t < seconds, "timed out");
+                EngineLoop.Step(Game.Step);
+            }
+        }
+
+        internal static object Field(object target, string name) =>
+            target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
+
+        internal static object Call(object target, string name, params object[] args) =>
+            (target as Type ?? target.GetType()).GetMethod(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
+                .Invoke(target is Type ? null : target, args);
+
+        internal static GameObject[] Named(string name) =>
+            UnityEngine.Object.FindObjectsOfType<Transform>().Select(t => t.gameObject).Where(g => g.name == name).ToArray();
+
+        internal static AngelEnemy Angel => AngelEnemy.All.Count > 0 ? AngelEnemy.All[0] : null;
     }
 }

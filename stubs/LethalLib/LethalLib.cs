@@ -8,16 +8,14 @@ namespace LethalLib.Modules
 {
     public static class NetworkPrefabs
     {
-        public static readonly List<GameObject> Prefabs = new List<GameObject>();
-
-        /// <summary>An inactive object with a NetworkObject, kept as a network prefab.</summary>
+        /// <summary>An inactive object with a NetworkObject, registered as a network prefab.</summary>
         public static GameObject CreateNetworkPrefab(string name)
         {
             GameObject prefab = new GameObject(name);
             prefab.SetActive(false);
             Object.DontDestroyOnLoad(prefab);
             prefab.AddComponent<NetworkObject>();
-            Prefabs.Add(prefab);
+            NetworkManager.RegisterPrefab(prefab);
             return prefab;
         }
     }

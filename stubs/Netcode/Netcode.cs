@@ -31,6 +31,11 @@ namespace Unity.Netcode
     public class NetworkManager
     {
         public const ulong ServerClientId = 0;
+        /// <summary>The transport's own message that carries a spawn to the clients.</summary>
+        internal const string SpawnMessage = "__NetworkObjectSpawn";
+
+        /// <summary>The network prefabs, by hash (their index plus one).</summary>
+        internal static readonly List<GameObject> Prefabs = new List<GameObject>();
 
         private readonly List<ulong> connected = new List<ulong>();
 
@@ -51,6 +56,25 @@ namespace Unity.Netcode
             nm.connected.AddRange(remoteClientIds);
             nm.CustomMessagingManager = new CustomMessagingManager(nm);
             return nm;
+        }
+
+        /// <summary>Registers a prefab that the server may spawn and the clients then instantiate.</summary>
+        internal static void RegisterPrefab(GameObject prefab)
+        {
+            if (Prefabs.Contains(prefab)) return;
+            Prefabs.Add(prefab);
+            prefab.GetComponent<NetworkObject>().PrefabHash = (uint)Prefabs.Count;
+        }
+
+        /// <summary>A client makes the object the server spawned: the prefab's clone, with the server's id.</summary>
+        internal void SpawnFromServer(FastBufferReader reader)
+        {
+            reader.ReadValueSafe(out int hash);
+            reader.ReadValueSafe(out ulong id);
+            reader.ReadValueSafe(out Vector3 position);
+            GameObject made = UnityEngine.Object.Instantiate(Prefabs[hash - 1], position, Quaternion.identity);
+            made.SetActive(true);
+            made.GetComponent<NetworkObject>().SpawnWithId(id);
         }
 
         /// <summary>A remote client joins the host.</summary>
@@ -112,11 +136,19 @@ namespace Unity.Netcode
             InProcessTransport.Send(owner, clientId, messageName, messageStream.ToArray(), networkDelivery);
         }
 
+        /// <summary>An exception in a handler is logged and the next message goes on, as in Netcode.</summary>
         internal void Receive(string name, ulong sender, byte[] payload)
         {
-            if (!handlers.TryGetValue(name, out HandleNamedMessageDelegate handler)) return;
             using FastBufferReader reader = new FastBufferReader(payload);
-            handler(sender, reader);
+            try
+            {
+                if (name == NetworkManager.SpawnMessage) owner.SpawnFromServer(reader);
+                else if (handlers.TryGetValue(name, out HandleNamedMessageDelegate handler)) handler(sender, reader);
+            }
+            catch (Exception e)
+            {
+                Debug.LogException(e);
+            }
         }
     }
 
@@ -143,6 +175,9 @@ namespace Unity.Netcode
         public void WriteValueSafe(int value) => Put(BitConverter.GetBytes(value));
         public void WriteValueSafe(float value) => Put(BitConverter.GetBytes(value));
         public void WriteValueSafe(ulong value) => Put(BitConverter.GetBytes(value));
+
+        public void WriteBytesSafe(byte[] value, int size = -1, int offset = 0) =>
+            Put(new ArraySegment<byte>(value, offset, size < 0 ? value.Length - offset : size).ToArray());
 
         public void WriteValueSafe(in Vector3 value)
         {
@@ -210,13 +245,30 @@ namespace Unity.Netcode
     {
         private static ulong lastId;
 
-        public ulong NetworkObjectId { get; internal set; }
+        /// <summary>Which network prefab this object is (or was cloned from).</summary>
+        public uint PrefabHash;
+
+        public ulong NetworkObjectId { get; private set; }
         public bool IsSpawned { get; private set; }
 
-        /// <summary>Gives the object a new id; the server calls it, and a client with the server's id.</summary>
-        public void Spawn(bool destroyWithScene = false) => SpawnWithId(++lastId);
+        /// <summary>The server gives the object a new id and has every connected client make it.</summary>
+        public void Spawn(bool destroyWithScene = false)
+        {
+            NetworkManager nm = NetworkManager.Singleton;
+            SpawnWithId(++lastId);
+            if (nm == null || !nm.IsServer) return;
+            foreach (ulong client in nm.ConnectedClientsIds)
+            {
+                if (client == nm.LocalClientId) continue;
+                using FastBufferWriter writer = new FastBufferWriter(32, Collections.Allocator.Temp);
+                writer.WriteValueSafe((int)PrefabHash);
+                writer.WriteValueSafe(NetworkObjectId);
+                writer.WriteValueSafe(transform.position);
+                nm.CustomMessagingManager.SendNamedMessage(NetworkManager.SpawnMessage, client, writer, NetworkDelivery.ReliableSequenced);
+            }
+        }
 
-        public void SpawnWithId(ulong id)
+        internal void SpawnWithId(ulong id)
         {
             NetworkObjectId = id;
             lastId = Math.Max(lastId, id);
