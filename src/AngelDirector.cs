@@ -1087,9 +1087,9 @@ internal class AngelDirector : MonoBehaviour
             }
         }
         // Conserva el hilo un momento si la mirada se aparta
-        if (target < 0 && untieTarget >= 0 && c.IsTied(untieTarget) && Time.time - lastOnTarget < 0.4f)
-            target = untieTarget;
         if (target >= 0) lastOnTarget = Time.time;
+        else if (untieTarget >= 0 && c.IsTied(untieTarget) && Time.time - lastOnTarget < 0.4f)
+            target = untieTarget;
         if (target != untieTarget)
         {
             untieTarget = target;
