@@ -49,6 +49,11 @@ namespace AngelColgante.Tests
             Assert.True(first.widthMultiplier < width);
             game.Wait(3f);
             Assert.True(first == null);
+
+            game.Play("orbit", "wait 0.1");
+            Assert.Equal(0, AngelDirector.ThreadCount);
+            Assert.Empty(Game.Threads());
+            Assert.Null(Angel);
         }
 
         [Fact]

@@ -51,11 +51,14 @@ public class StartOfRound : NetworkBehaviour
         if (TimeOfDay.Instance != null) TimeOfDay.Instance.SetHour(6f);
     }
 
-    /// <summary>Takes off back to orbit.</summary>
+    /// <summary>Takes off back to orbit; the moon's enemies go with the moon.</summary>
     public void ShipLeave()
     {
         shipHasLanded = false;
         inShipPhase = true;
+        if (RoundManager.Instance == null) return;
+        foreach (EnemyAI enemy in RoundManager.Instance.SpawnedEnemies) Destroy(enemy.gameObject);
+        RoundManager.Instance.SpawnedEnemies.Clear();
     }
 }
 
@@ -104,6 +107,7 @@ public class RoundManager : NetworkBehaviour
     public static RoundManager Instance;
 
     public GameObject[] outsideAINodes = new GameObject[0];
+    public List<EnemyAI> SpawnedEnemies = new List<EnemyAI>();
     /// <summary>Every noise made, for whatever listens for them.</summary>
     public readonly List<AudibleNoise> Noises = new List<AudibleNoise>();
 
@@ -118,6 +122,7 @@ public class RoundManager : NetworkBehaviour
         GameObject enemy = Object.Instantiate(enemyType.enemyPrefab, spawnPosition, Quaternion.Euler(0f, yRot, 0f));
         enemy.SetActive(true);
         enemy.GetComponent<NetworkObject>().Spawn(true);
+        SpawnedEnemies.Add(enemy.GetComponent<EnemyAI>());
         return enemy;
     }
 
