@@ -48,7 +48,7 @@ public class DeadBodyInfo : MonoBehaviour
             fallSpeed = 0f;
             return;
         }
-        float ground = PlayerControllerB_Ground.Below(transform.position);
+        float ground = GroundProbe.Below(transform.position);
         if (transform.position.y <= ground) return;
         fallSpeed += 20f * Time.deltaTime;
         Vector3 p = transform.position;
@@ -58,7 +58,7 @@ public class DeadBodyInfo : MonoBehaviour
 }
 
 /// <summary>The ground under a point: the highest hit of a ray down from half a metre above it.</summary>
-internal static class PlayerControllerB_Ground
+internal static class GroundProbe
 {
     internal static float Below(Vector3 at)
     {
@@ -113,7 +113,7 @@ namespace GameNetcodeStuff
         {
             if (isPlayerDead || !isPlayerControlled) return;
             Vector3 p = transform.position;
-            float ground = PlayerControllerB_Ground.Below(p);
+            float ground = GroundProbe.Below(p);
             if (p.y > ground + 0.001f)
             {
                 thisController.isGrounded = false;

@@ -1,6 +1,6 @@
 // Stand-ins for the engine's navigation agent (UnityEngine.AI), the UI image whose fill the HUD
-// shows (UnityEngine.UI) and the Input System's keyboard and actions (UnityEngine.InputSystem).
-// The host sets what the keys and actions report.
+// shows (UnityEngine.UI), the Input System's keyboard and actions (UnityEngine.InputSystem), whose
+// state the host sets, and the camera and character controller that a player carries.
 namespace UnityEngine.AI
 {
     public class NavMeshAgent : Behaviour
