@@ -42,8 +42,6 @@ namespace Unity.Netcode
         public static NetworkManager Singleton { get; set; }
 
         public bool IsServer { get; private set; }
-        public bool IsClient { get; private set; }
-        public bool IsHost => IsServer && IsClient;
         public ulong LocalClientId { get; private set; }
         public IReadOnlyList<ulong> ConnectedClientsIds => connected;
         public CustomMessagingManager CustomMessagingManager { get; private set; }
@@ -51,7 +49,7 @@ namespace Unity.Netcode
         /// <summary>A host: the server, with its own client id 0, and the given remote client ids.</summary>
         public static NetworkManager StartHost(params ulong[] remoteClientIds)
         {
-            NetworkManager nm = new NetworkManager { IsServer = true, IsClient = true, LocalClientId = ServerClientId };
+            NetworkManager nm = new NetworkManager { IsServer = true, LocalClientId = ServerClientId };
             nm.connected.Add(ServerClientId);
             nm.connected.AddRange(remoteClientIds);
             nm.CustomMessagingManager = new CustomMessagingManager(nm);
@@ -86,7 +84,7 @@ namespace Unity.Netcode
         /// <summary>A client with the given client id, connected to the server.</summary>
         public static NetworkManager StartClient(ulong clientId)
         {
-            NetworkManager nm = new NetworkManager { IsClient = true, LocalClientId = clientId };
+            NetworkManager nm = new NetworkManager { LocalClientId = clientId };
             nm.connected.Add(clientId);
             nm.CustomMessagingManager = new CustomMessagingManager(nm);
             return nm;
@@ -167,9 +165,6 @@ namespace Unity.Netcode
         {
             state = new BufferState { Bytes = new byte[size] };
         }
-
-        public int Capacity => state.Bytes.Length;
-        public int Length => state.Position;
 
         public void WriteValueSafe(byte value) => Put(new[] { value });
         public void WriteValueSafe(int value) => Put(BitConverter.GetBytes(value));
@@ -280,7 +275,6 @@ namespace Unity.Netcode
     {
         public NetworkObject NetworkObject => GetComponent<NetworkObject>();
         public ulong NetworkObjectId => NetworkObject != null ? NetworkObject.NetworkObjectId : 0;
-        public NetworkManager NetworkManager => NetworkManager.Singleton;
         public bool IsServer => NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer;
 
         public virtual void OnDestroy()

@@ -52,10 +52,6 @@ namespace UnityEngine
         public float dopplerLevel { get; set; } = 1f;
         public bool ignoreListenerVolume { get; set; }
 
-        /// <summary>Last one-shot played, with its volume scale.</summary>
-        public AudioClip lastOneShot { get; private set; }
-        public float lastOneShotVolume { get; private set; }
-
         public float time
         {
             get => startedAt < 0f || clip == null ? startOffset : (startOffset + Time.time - startedAt) % clip.length;
@@ -68,16 +64,8 @@ namespace UnityEngine
 
         public void Play() => startedAt = Time.time;
 
-        public void Stop()
-        {
-            startedAt = -1f;
-            oneShotEnds = -1f;
-        }
-
         public void PlayOneShot(AudioClip oneShot, float volumeScale = 1f)
         {
-            lastOneShot = oneShot;
-            lastOneShotVolume = volumeScale;
             oneShotEnds = Mathf.Max(oneShotEnds, Time.time + oneShot.length);
         }
     }

@@ -17,7 +17,6 @@ namespace UnityEngine
         {
             Time.deltaTime = deltaTime;
             Time.time += deltaTime;
-            Time.frameCount++;
             List<Behaviour> live = LiveBehaviours();
             foreach (Behaviour b in live)
             {

@@ -5,7 +5,6 @@ namespace UnityEngine.AI
 {
     public class NavMeshAgent : Behaviour
     {
-        public float speed { get; set; } = 3.5f;
     }
 }
 
@@ -70,7 +69,6 @@ namespace UnityEngine
 {
     public class Camera : Behaviour
     {
-        public float fieldOfView { get; set; } = 66f;
     }
 
     /// <summary>The player's controller: the game stand-in says whether it stands on the ground.</summary>

@@ -76,12 +76,6 @@ namespace UnityEngine
             return found.ToArray();
         }
 
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            T[] all = FindObjectsOfType<T>();
-            return all.Length > 0 ? all[0] : null;
-        }
-
         /// <summary>Destroys at once: OnDestroy runs on the object's behaviours, children go too.</summary>
         internal void DestroyNow()
         {

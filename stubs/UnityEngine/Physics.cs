@@ -30,8 +30,6 @@ namespace UnityEngine
             set => transform.position = value;
         }
 
-        public Vector3 velocity { get; set; }
-        public bool isKinematic { get; set; }
     }
 
     public struct RaycastHit
@@ -40,7 +38,6 @@ namespace UnityEngine
         public Vector3 normal { get; internal set; }
         public float distance { get; internal set; }
         public Collider collider { get; internal set; }
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public static class Physics

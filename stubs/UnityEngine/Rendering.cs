@@ -11,24 +11,15 @@ namespace UnityEngine
         public Vector3[] normals { get; set; } = new Vector3[0];
         public Vector2[] uv { get; set; } = new Vector2[0];
         public int[] triangles { get; set; } = new int[0];
-        public Vector3 boundsMin { get; private set; }
-        public Vector3 boundsMax { get; private set; }
-        public bool hasTangents { get; private set; }
 
+        /// <summary>Bounds and tangents serve the renderer only, which is not here.</summary>
         public void RecalculateBounds()
         {
-            if (vertices.Length == 0) return;
-            Vector3 min = vertices[0], max = vertices[0];
-            foreach (Vector3 v in vertices)
-            {
-                min = new Vector3(Mathf.Min(min.x, v.x), Mathf.Min(min.y, v.y), Mathf.Min(min.z, v.z));
-                max = new Vector3(Mathf.Max(max.x, v.x), Mathf.Max(max.y, v.y), Mathf.Max(max.z, v.z));
-            }
-            boundsMin = min;
-            boundsMax = max;
         }
 
-        public void RecalculateTangents() => hasTangents = normals.Length == vertices.Length && uv.Length == vertices.Length;
+        public void RecalculateTangents()
+        {
+        }
     }
 
     public class Shader : Object
@@ -186,7 +177,6 @@ namespace UnityEngine
 
         public TextureFormat format { get; }
         public bool linear { get; }
-        public bool isReadable { get; private set; } = true;
 
         internal void SetImage(int w, int h, byte[] rgba)
         {
@@ -197,11 +187,7 @@ namespace UnityEngine
 
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
-            if (makeNoLongerReadable)
-            {
-                isReadable = false;
-                pixels = null;
-            }
+            if (makeNoLongerReadable) pixels = null;
         }
     }
 
@@ -225,12 +211,11 @@ namespace UnityEngine
 
     public class AnimationCurve
     {
-        public float Start, End, Value;
+        private float value;
 
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value) =>
-            new AnimationCurve { Start = timeStart, End = timeEnd, Value = value };
+        public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => new AnimationCurve { value = value };
 
-        public float Evaluate(float time) => Value;
+        public float Evaluate(float time) => value;
     }
 }
 

@@ -21,8 +21,6 @@ namespace UnityEngine
 
         internal List<Transform> Children() => new List<Transform>(children);
 
-        public int childCount => children.Count;
-
         public Transform root => parentTransform == null ? this : parentTransform.root;
 
         public void SetParent(Transform newParent, bool worldPositionStays = true)
@@ -58,21 +56,9 @@ namespace UnityEngine
         public Vector3 lossyScale =>
             parentTransform == null ? localScale : Vector3.Scale(parentTransform.lossyScale, localScale);
 
-        public Vector3 eulerAngles
-        {
-            get => rotation.eulerAngles;
-            set => rotation = Quaternion.Euler(value);
-        }
-
-        public Vector3 localEulerAngles
-        {
-            get => localRotation.eulerAngles;
-            set => localRotation = Quaternion.Euler(value);
-        }
+        public Vector3 eulerAngles => rotation.eulerAngles;
 
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 up => rotation * Vector3.up;
-        public Vector3 right => rotation * Vector3.right;
 
         public Vector3 TransformPoint(Vector3 point)
         {
