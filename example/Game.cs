@@ -22,6 +22,7 @@ namespace AngelColgante.Example
         public const float Step = 0.02f;
         private const float NodeRing = 120f;
 
+        private static readonly Type MessageTypes = Type.GetType("AngelColgante.AngelNet+MessageType, AngelColgante");
         private static Game current;
         private static bool listening;
 
@@ -176,7 +177,7 @@ namespace AngelColgante.Example
         private void Goto(PlayerControllerB p, string[] w)
         {
             Vector3 at;
-            if (w[2] == "thread") at = Threads().OrderBy(l => Flat(l.GetPosition(0) - p.transform.position)).First().GetPosition(0);
+            if (w[2] == "thread") at = NearestThread(p.transform.position).GetPosition(0);
             else if (w[2] == "under") at = Angel().transform.position;
             else at = new Vector3(F(w[2]), 0f, F(w[3]));
             float height = w.Length > 4 ? F(w[4]) : 0f;
@@ -213,8 +214,7 @@ namespace AngelColgante.Example
                     target = Vector3.Lerp(tie.GetPosition(0), tie.GetPosition(1), 0.1f);
                     break;
                 case "thread":
-                    LineRenderer thread = Threads().OrderBy(l => Flat(l.GetPosition(0) - Local.transform.position)).First();
-                    near = thread.GetPosition(0);
+                    near = NearestThread(Local.transform.position).GetPosition(0);
                     target = new Vector3(near.x, Local.gameplayCamera.transform.position.y, near.z);
                     break;
                 default:
@@ -265,13 +265,18 @@ namespace AngelColgante.Example
         public static IEnumerable<LineRenderer> Threads() =>
             UnityEngine.Object.FindObjectsOfType<LineRenderer>().Where(l => l.name.StartsWith("AngelHilo", StringComparison.Ordinal) && char.IsDigit(l.name[l.name.Length - 1]));
 
+        private static LineRenderer NearestThread(Vector3 from) => Threads().OrderBy(l => Flat(l.GetPosition(0) - from)).First();
+
+        /// <summary>The tie lines now drawn (named AngelAtadura and their index).</summary>
+        public static IEnumerable<LineRenderer> TieLines() =>
+            Lines("AngelAtadura0").Concat(Lines("AngelAtadura1")).Concat(Lines("AngelAtadura2")).Where(l => l.enabled);
+
         public static EnemyAI Angel() => UnityEngine.Object.FindObjectsOfType<EnemyAI>().FirstOrDefault();
 
         private void Count(ulong from, ulong to, string message, byte[] bytes, NetworkDelivery delivery)
         {
             if (from != Network.LocalClientId || bytes.Length == 0) return;
-            Type types = Type.GetType("AngelColgante.AngelNet+MessageType, AngelColgante");
-            string name = message != "AngelColgante.Msg" ? message : Enum.GetName(types, bytes[0]) ?? bytes[0].ToString(CultureInfo.InvariantCulture);
+            string name = message != "AngelColgante.Msg" ? message : Enum.GetName(MessageTypes, bytes[0]) ?? bytes[0].ToString(CultureInfo.InvariantCulture);
             if (delivery != NetworkDelivery.Reliable) name += " (" + delivery + ")";
             if (!Sent.TryGetValue(to, out SortedDictionary<string, int> byType)) Sent[to] = byType = new SortedDictionary<string, int>();
             byType[name] = byType.TryGetValue(name, out int n) ? n + 1 : 1;
@@ -294,13 +299,13 @@ namespace AngelColgante.Example
             }
             List<LineRenderer> threads = Threads().ToList();
             o.WriteLine($"threads: {threads.Count}" + (threads.Count > 0 ? ", nearest to player 0 at " +
-                threads.OrderBy(l => Flat(l.GetPosition(0) - Local.transform.position)).First().GetPosition(0) : ""));
+                NearestThread(Local.transform.position).GetPosition(0) : ""));
             foreach (GameObject halo in Named("AngelHaloJugador"))
             {
                 Light light = halo.GetComponentInChildren<Light>();
                 o.WriteLine($"halo: at {halo.transform.position}, light {(light != null ? light.intensity : 0f):0.0}");
             }
-            foreach (LineRenderer tie in Lines("AngelAtadura0").Concat(Lines("AngelAtadura1")).Concat(Lines("AngelAtadura2")).Where(l => l.enabled))
+            foreach (LineRenderer tie in TieLines())
             {
                 o.WriteLine($"tie line {tie.name}: {tie.GetPosition(0)} -> {tie.GetPosition(1)}");
             }
@@ -333,7 +338,7 @@ namespace AngelColgante.Example
             }
         }
 
-        private static IEnumerable<GameObject> Named(string name) =>
+        public static IEnumerable<GameObject> Named(string name) =>
             UnityEngine.Object.FindObjectsOfType<Transform>().Select(t => t.gameObject).Where(g => g.name == name);
     }
 }

@@ -24,7 +24,7 @@ namespace AngelColgante.Tests
             return game;
         }
 
-        private static int TieLines() => Enumerable.Range(0, 3).Sum(k => Game.Lines("AngelAtadura" + k).Count(l => l.enabled));
+        private static int TieLines() => Game.TieLines().Count();
 
         private static Transform Hung(int player)
         {

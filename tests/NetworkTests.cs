@@ -23,11 +23,11 @@ namespace AngelColgante.Tests
             return peer;
         }
 
-        private static void Send(NetworkManager from, ulong to, byte[] bytes, string name = Msg)
+        private static void Send(NetworkManager from, ulong to, byte[] bytes, string name = Msg, NetworkDelivery delivery = NetworkDelivery.Reliable)
         {
             using FastBufferWriter writer = new FastBufferWriter(bytes.Length, Allocator.Temp);
             writer.WriteBytesSafe(bytes);
-            from.CustomMessagingManager.SendNamedMessage(name, to, writer, NetworkDelivery.Reliable);
+            from.CustomMessagingManager.SendNamedMessage(name, to, writer, delivery);
         }
 
         /// <summary>A packet as the mod lays it out: type, index, detail, scalar, position, id.</summary>
@@ -72,9 +72,7 @@ namespace AngelColgante.Tests
             foreach ((float time, string name, byte[] bytes, NetworkDelivery delivery) in sent)
             {
                 while (Time.time < time + shift) EngineLoop.Step(Game.Step);
-                using FastBufferWriter writer = new FastBufferWriter(bytes.Length, Allocator.Temp);
-                writer.WriteBytesSafe(bytes);
-                server.CustomMessagingManager.SendNamedMessage(name, 1, writer, delivery);
+                Send(server, 1, bytes, name, delivery);
             }
             while (Time.time < end + shift) EngineLoop.Step(Game.Step);
 

@@ -77,8 +77,7 @@ namespace AngelColgante.Tests
             (target as Type ?? target.GetType()).GetMethod(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
                 .Invoke(target is Type ? null : target, args);
 
-        internal static GameObject[] Named(string name) =>
-            UnityEngine.Object.FindObjectsOfType<Transform>().Select(t => t.gameObject).Where(g => g.name == name).ToArray();
+        internal static GameObject[] Named(string name) => Game.Named(name).ToArray();
 
         internal static AngelEnemy Angel => AngelEnemy.All.Count > 0 ? AngelEnemy.All[0] : null;
     }
