@@ -94,9 +94,9 @@ internal class AngelDirector : MonoBehaviour
 
     private void OnDestroy()
     {
-        if (Instance == this) Instance = null;
         if (ducking) AudioListener.volume = 1f;
         ClearAll();
+        if (Instance == this) Instance = null;
     }
 
     private void UpdateFading()

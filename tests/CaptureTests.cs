@@ -64,6 +64,11 @@ namespace AngelColgante.Tests
             Assert.Equal("neck", neck.name);
             Assert.Equal(2f, neck.position.y, 2);
             Assert.Equal(1f, AudioListener.volume);
+
+            UnityEngine.Object.Destroy(AngelDirector.Instance);
+            game.Wait(0.1f);
+            Assert.Null(Hung(0));
+            Assert.Empty(Named("AngelSoga"));
         }
 
         [Fact]
