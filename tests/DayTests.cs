@@ -212,8 +212,7 @@ namespace AngelColgante.Tests
         public void OnlyABellRefreshesAMark()
         {
             Game game = Start("land");
-            Dictionary<int, float> marks = (Dictionary<int, float>)typeof(AngelDirector)
-                .GetField("serverMarks", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            Dictionary<int, float> marks = ServerMarks();
             AngelDirector.ServerMark(0, Vector3.zero, false, "test");
             float expiry = marks[0];
             game.Wait(1f);

@@ -76,9 +76,8 @@ namespace AngelColgante.Tests
         {
             TestRound.Load();
             File.WriteAllBytes(Path.Combine(Plugin.Folder, "Malo.tsm"), new byte[] { (byte)'T', (byte)'S', (byte)'X', (byte)'1', 0, 0, 0, 0, 0, 0, 0, 0 });
-            MethodInfo loadMesh = typeof(AngelAssets).GetMethod("LoadMesh", BindingFlags.NonPublic | BindingFlags.Static);
-            Assert.Null(loadMesh.Invoke(null, new object[] { "Malo.tsm" }));
-            Assert.NotNull(loadMesh.Invoke(null, new object[] { "Cruceta.tsm" }));
+            Assert.Null(TestRound.Call(typeof(AngelAssets), "LoadMesh", "Malo.tsm"));
+            Assert.NotNull(TestRound.Call(typeof(AngelAssets), "LoadMesh", "Cruceta.tsm"));
         }
     }
 }

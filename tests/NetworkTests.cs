@@ -43,9 +43,6 @@ namespace AngelColgante.Tests
             return writer.ToArray();
         }
 
-        private static Dictionary<int, float> ServerMarks() => (Dictionary<int, float>)typeof(AngelDirector)
-            .GetField("serverMarks", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
-
         [Fact]
         public void AClientFedTheHostsBytesFollowsItsAngelAndDirector()
         {

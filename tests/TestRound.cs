@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -71,11 +72,15 @@ namespace AngelColgante.Tests
         }
 
         internal static object Field(object target, string name) =>
-            target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
+            (target as Type ?? target.GetType()).GetField(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
+                .GetValue(target is Type ? null : target);
 
         internal static object Call(object target, string name, params object[] args) =>
             (target as Type ?? target.GetType()).GetMethod(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
                 .Invoke(target is Type ? null : target, args);
+
+        /// <summary>The server's marks: player and the time the mark ends.</summary>
+        internal static Dictionary<int, float> ServerMarks() => (Dictionary<int, float>)Field(typeof(AngelDirector), "serverMarks");
 
         internal static GameObject[] Named(string name) => Game.Named(name).ToArray();
 
