@@ -22,9 +22,9 @@ namespace AngelColgante
         /// Size is floored at 0.5 before dividing, so the angel never shrinks below that. A Size of
         /// 1.085 gives a scale of exactly 1; a Size of 0.2 is treated as 0.5 and gives about 0.461.
         /// </summary>
-        internal static float Scale => Mathf.Max(0.5f, Plugin.Size.Value) / 1.085f;
+        internal static float Scale => Mathf.Max(0.5f, Plugin.Size.Value) / AngelAssets.ModelHeight;
         /// <summary>Distancia del anillo (y los hilos de su parte de arriba) por debajo del centro.</summary>
-        internal static float RingDrop => 1.067f * Scale;
+        internal static float RingDrop => AngelAssets.RingY * Scale;
 
         /// <summary>
         /// Every client starts in Spawning and only leaves it when the host's State message arrives
@@ -232,7 +232,7 @@ namespace AngelColgante
             Transform body = new GameObject("Cuerpo").transform; // lo que cuelga: se balancea
             body.SetParent(visual, false);
             // el cuerpo se baja hasta dejar el anillo en su sitio
-            body.localPosition = new Vector3(0f, -1.067f * k, 0f);
+            body.localPosition = new Vector3(0f, -AngelAssets.RingY * k, 0f);
             body.localScale = Vector3.one * k;
 
             // piezas del cuerpo, cada una colgada de su padre
@@ -291,7 +291,7 @@ namespace AngelColgante
             glow = AngelAssets.NewLight("LuzAlas", visual, HDLightTypeAndShape.Point,
                 new Color(1f, 0.93f, 0.8f), 160f, 9f);
             // The light uses the same height as the eye, 0.3 scaled units above the ring.
-            if (glow != null) glow.transform.localPosition = new Vector3(0f, -1.067f * k + 0.3f * k, 0f);
+            if (glow != null) glow.transform.localPosition = new Vector3(0f, -AngelAssets.RingY * k + 0.3f * k, 0f);
 
             mpb = new MaterialPropertyBlock();
             // The calm loop reuses creatureVoice. If either clip list is empty, that loop is null
@@ -842,7 +842,7 @@ namespace AngelColgante
             // 1, and k 2 is also pushed 0.08 forward.
             float s = Scale;
             Vector3 a = new Vector3((k - 1) * 0.12f * s,
-                                    -1.067f * s + 0.08f * s, // sobre el anillo, pegados
+                                    -AngelAssets.RingY * s + 0.08f * s, // sobre el anillo, pegados
                                     (k == 2 ? 0.08f : 0f) * s);
             return transform.position + a;
         }
