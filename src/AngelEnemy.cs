@@ -533,13 +533,13 @@ namespace AngelColgante
                 // ---- Persigue al marcado ----
                 case AngelState.Hunt:
                 {
-                    int idx = AngelDirector.ServerChooseTarget(out bool visible);
+                    int idx = AngelDirector.ServerChooseTarget(out bool covered);
                     if (idx < 0) { SetState(AngelState.Return, -1); break; }
                     if (idx != targetIdx) SetState(AngelState.Hunt, idx);
 
-                    // The counter builds only while visible is true and resets the moment it is
-                    // false. It takes 0.75 s of unbroken visible before the angel moves to Wait.
-                    coverTimer = visible ? coverTimer + dt : 0f;
+                    // The counter builds only while the target is covered and resets the moment it
+                    // is not. It takes 0.75 s of unbroken cover before the angel moves to Wait.
+                    coverTimer = covered ? coverTimer + dt : 0f;
                     if (coverTimer > 0.75f) // pasado un rato, espera a un lado
                     {
                         coverTimer = 0f;
@@ -589,12 +589,12 @@ namespace AngelColgante
                 // ---- Espera a distancia hasta volver a cazar ----
                 case AngelState.Wait:
                 {
-                    int idx = AngelDirector.ServerChooseTarget(out bool visible);
+                    int idx = AngelDirector.ServerChooseTarget(out bool covered);
                     if (idx < 0) { SetState(AngelState.Return, -1); break; }
 
-                    // This mirrors Hunt: in Wait, 0.75 s of unbroken not-visible sends it back to
-                    // Hunt.
-                    coverTimer = visible ? 0f : coverTimer + dt;
+                    // This mirrors Hunt: in Wait, 0.75 s with the target out of cover, unbroken, sends
+                    // it back to Hunt.
+                    coverTimer = covered ? 0f : coverTimer + dt;
                     if (coverTimer > 0.75f)
                     {
                         coverTimer = 0f;
