@@ -474,8 +474,7 @@ namespace AngelColgante
                 groundCheckTime = Time.time + 0.4f;
                 groundY = GroundAt(transform.position, transform.position.y);
             }
-            float ground = groundY;
-            float groundTarget = ground + Plugin.PatrolHeight.Value + RingDrop;
+            float groundTarget = groundY + Plugin.PatrolHeight.Value + RingDrop;
             // Noise is made only while hunting, grabbing or carrying, at most once a second, and
             // only when HuntNoiseRange is positive.
             if (Aggressive && Plugin.HuntNoiseRange.Value > 0f && Time.time >= nextNoise && RoundManager.Instance != null)
@@ -483,7 +482,7 @@ namespace AngelColgante
                 nextNoise = Time.time + 1f;
                 Vector3 vis = transform.position - Vector3.up * RingDrop; // el visual queda por debajo del centro
                 // el sonido nace en el suelo: el radio es 3D y una bajada larga se las comía
-                Vector3 noiseAt = new Vector3(vis.x, Mathf.Max(ground + 0.5f, vis.y - 6f), vis.z);
+                Vector3 noiseAt = new Vector3(vis.x, Mathf.Max(groundY + 0.5f, vis.y - 6f), vis.z);
                 RoundManager.Instance.PlayAudibleNoise(noiseAt, Plugin.HuntNoiseRange.Value, 0.8f, noiseCount++, false, 77541);
             }
             // The noise id counter starts again from 0 at each aggressive phase.
@@ -579,8 +578,7 @@ namespace AngelColgante
                         && Mathf.Abs(transform.position.y - hangSpot.y) < 1.2f
                         && !p.isClimbingLadder) // a media escalera no lo agarra
                     {
-                        Vector3 fwd = p.transform.position; float h = p.transform.eulerAngles.y;
-                        AngelDirector.ServerGrab(idx, NetworkObjectId, fwd, h);
+                        AngelDirector.ServerGrab(idx, NetworkObjectId, p.transform.position, p.transform.eulerAngles.y);
                         SetState(AngelState.Grab, idx);
                     }
                     break;

@@ -78,8 +78,7 @@ namespace AngelColgante
         private static void Send(in Packet p, ulong target, NetworkDelivery delivery)
         {
             using FastBufferWriter writer = new FastBufferWriter(64, Allocator.Temp);
-            byte type = (byte)p.Type;
-            writer.WriteValueSafe(type);
+            writer.WriteValueSafe((byte)p.Type);
             writer.WriteValueSafe(p.Index);
             writer.WriteValueSafe(p.Detail);
             writer.WriteValueSafe(p.Scalar);
