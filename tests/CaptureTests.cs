@@ -8,7 +8,7 @@ using static AngelColgante.Tests.TestRound;
 
 namespace AngelColgante.Tests
 {
-    /// <summary>J7 Capture, J8 Escape, J9 Sound, and their rules.</summary>
+    /// <summary>Capture, Escape, Sound, and their rules.</summary>
     public class CaptureTests
     {
         /// <summary>A round of two players where the angel has just grabbed the given one.</summary>

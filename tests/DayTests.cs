@@ -7,7 +7,7 @@ using static AngelColgante.Tests.TestRound;
 
 namespace AngelColgante.Tests
 {
-    /// <summary>J3 The day's angel, J4 Patrol and threads, J5 Marks, J6 Hunt, and their rules.</summary>
+    /// <summary>The day's angel, Patrol and threads, Marks, Hunt, and their rules.</summary>
     public class DayTests
     {
         private static Vector3 Flat(Vector3 v) => new Vector3(v.x, 0f, v.z);

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace AngelColgante.Tests
 {
-    /// <summary>J1 Load and J2 Round start, and the rules they rest on.</summary>
+    /// <summary>Load and Round start, and the rules they rest on.</summary>
     public class LoadTests
     {
         [Fact]

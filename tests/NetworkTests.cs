@@ -11,7 +11,7 @@ using static AngelColgante.Tests.TestRound;
 
 namespace AngelColgante.Tests
 {
-    /// <summary>J10 Network, and the rules of the mod's message channel.</summary>
+    /// <summary>Network, and the rules of the mod's message channel.</summary>
     public class NetworkTests
     {
         private const string Msg = "AngelColgante.Msg";
